@@ -1,0 +1,64 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace PixelFix.PixelStorage.DriverInterface
+{
+	internal static class KsPropertySet
+	{
+		/// <summary>
+		/// Any exception from QuerySupported is taken to mean the property is unsupported. The
+		/// support flags themselves are ignored.
+		/// </summary>
+		public static bool IsPropertySetSupported(this IKSPropertySet ps, Guid pset, int id)
+		{
+			try
+			{
+				UInt32 supported;
+				ps.QuerySupported(ref pset, id, out supported);
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
+
+		/// <summary>
+		/// The struct is boxed so the driver can fill it. The filled box is then unboxed back into
+		/// the caller's variable.
+		/// </summary>
+		public static int Get<TStruct>(this IKSPropertySet ps, Guid guid, int id, ref TStruct buffer)
+		{
+			var size = Marshal.SizeOf(buffer);
+			var buf = (object)buffer;
+			int returnedBytes;
+			ps.Get(ref guid, id, buf, size, buf, size, out returnedBytes);
+			buffer = (TStruct)buf;
+			return returnedBytes;
+		}
+
+		public static TStruct Get<TStruct>(this IKSPropertySet ps, Guid guid, int id)
+		{
+			TStruct buffer = default(TStruct);
+			int size1 = Marshal.SizeOf(buffer);
+			object buf = buffer;
+			int returnedBytes;
+			ps.Get(ref guid, id, buf, size1, buf, size1, out returnedBytes);
+
+			// This second Get reads the same property into a char array that is never used. Only
+			// the first call's result is returned.
+			var i = new char[size1 / sizeof(char)];
+
+			ps.Get(ref guid, id, i, size1, i, size1, out returnedBytes);
+			return (TStruct)buf;
+		}
+
+		public static void Set<TStruct>(this IKSPropertySet ps, Guid guid, int id, TStruct buffer)
+		{
+			var size = Marshal.SizeOf(buffer);
+			var buf = (object)buffer;
+			ps.Set(ref guid, id, buf, size, buf, size);
+		}
+	}
+}

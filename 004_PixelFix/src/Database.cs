@@ -1,0 +1,10 @@
+ 
+namespace PixelFix
+{
+    static class Database
+    {
+        public static void SavePixelFixDone(string serial)
+        {
+        }
+    }
+}
