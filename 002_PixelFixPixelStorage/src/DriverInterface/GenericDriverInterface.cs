@@ -44,7 +44,7 @@ namespace PixelFix.PixelStorage.DriverInterface
 			object d = (object)data;
 
 			_ksps.Get(ref PROPSETID_GENERIC_DRIVER_INTERFACE,
-				(uint)PROPERTY_ID.GENICAM_NAMED_PROP_REQUEST,
+				(int)PROPERTY_ID.GENICAM_NAMED_PROP_REQUEST,
 				q,
 				Marshal.SizeOf(q),
 				d,
@@ -67,7 +67,7 @@ namespace PixelFix.PixelStorage.DriverInterface
 			object _d = (object)d;
 
 			_ksps.Set(ref PROPSETID_GENERIC_DRIVER_INTERFACE,
-					(uint)PROPERTY_ID.GENICAM_NAMED_PROP_REQUEST,
+					(int)PROPERTY_ID.GENICAM_NAMED_PROP_REQUEST,
 					q,
 					Marshal.SizeOf(q),
 					_d,

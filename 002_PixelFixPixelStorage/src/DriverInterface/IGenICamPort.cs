@@ -10,7 +10,7 @@ namespace PixelFix.PixelStorage.DriverInterface
 		Guid("A6418218-51C9-4958-A3C9-ED9EC13ECD23"),
 		InterfaceType(ComInterfaceType.InterfaceIsIUnknown)
 	]
-	interface IGenICamPort
+	public interface IGenICamPort
 	{
 		void getGenICamXml(
 			ref object data,
