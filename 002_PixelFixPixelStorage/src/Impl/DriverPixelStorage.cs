@@ -24,7 +24,7 @@ namespace PixelFix.PixelStorage.Impl
 
 		private const int MaxPixelStorageCount = 15360;
 		IKSPropertySet _ksps;
-		PixelTableReq _req;
+		PixelTableReq _req = new PixelTableReq();
 
 		internal DriverPixelStorage(object iUnknownPtr)
 		{
@@ -217,13 +217,19 @@ namespace PixelFix.PixelStorage.Impl
 		#endregion
 
 		#region Struct PixelTableReq
-		private unsafe struct PixelTableReq
+		/// <summary>
+		/// A class with the driver's layout rather than a struct: Mono cannot copy a value type
+		/// this large.
+		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
+		private class PixelTableReq
 		{
 			public uint count;
 			/// <summary>
 			/// Two ushorts per pixel, so 30720 elements (about 60 KB) plus the count.
 			/// </summary>
-			public fixed ushort arr[MaxPixelStorageCount * 2];
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxPixelStorageCount * 2)]
+			public ushort[] arr = new ushort[MaxPixelStorageCount * 2];
 		}
 		#endregion
 	}
