@@ -5,6 +5,7 @@ using Lib33U.DriverInterface.DirectShow;
 using PixelFix.PixelStorage;
 using Xunit;
 using static PixelFix.Tests.SimulatedCamera;
+using Storages = PixelFix.PixelStorage.PixelStorage;
 
 namespace PixelFix.Tests
 {
@@ -15,7 +16,7 @@ namespace PixelFix.Tests
         private static IPixelStorage Storage(string name, string attributes, string pixels = "")
         {
             Describe(Camera(name, Small + attributes, pixels));
-            return PixelFix.PixelStorage.PixelStorage.Get(Driver(name));
+            return Storages.Get(Driver(name));
         }
 
         private static void AssertHot(string name, bool hot, params int[] xys)

@@ -64,7 +64,7 @@ namespace PixelFix.ProgramStates
         {
             get
             {
-                return (_pixelStorage.Capabilities & PixelStorageCapabilities.Incremental) != 0;
+                return (_pixelStorage.Capabilities & PixelStorageCapabilities.IsIncremental) != 0;
             }
         }
 
@@ -190,7 +190,7 @@ namespace PixelFix.ProgramStates
 
             // Without a valid storage capacity the limit falls back to 320 * 24 * 2 = 15360
             // pixels.
-            if ((_pixelStorage.Capabilities & PixelStorageCapabilities.Valid) != 0)
+            if ((_pixelStorage.Capabilities & PixelStorageCapabilities.CanReadMaxCount) != 0)
                 pixelLimit = _pixelStorage.MaxPixelCount;
             else
                 pixelLimit = 320 * 24 * 2; // Default limit.
@@ -199,9 +199,9 @@ namespace PixelFix.ProgramStates
 
             int threshold = Properties.Settings.Default.PixelFixBlackThreshold;
             int exposureThreshold = 0;
-            // Low expected brightness means the cap is open, so both thresholds are replaced with
+            // Gray expected brightness means the cap is open, so both thresholds are replaced with
             // fixed values for the bright image.
-            if (_sensorSettings.ExpectedBrightness == ExpectedBrightness.Low)
+            if (_sensorSettings.ExpectedBrightness == ExpectedBrightness.Gray)
             {
                 exposureThreshold = 108;
                 threshold = 148;
@@ -212,7 +212,7 @@ namespace PixelFix.ProgramStates
             {
                 // A frame that fails the brightness check asks for the cap position this step
                 // needs, and Fix stays off until a suitable frame comes in.
-                if (_sensorSettings.ExpectedBrightness == ExpectedBrightness.High)
+                if (_sensorSettings.ExpectedBrightness == ExpectedBrightness.Black)
                     _ctx.UserMessage = Properties.Resources.StatusCloseCap;
                 else
                     _ctx.UserMessage = Properties.Resources.StatusOpenCap;
@@ -221,7 +221,7 @@ namespace PixelFix.ProgramStates
             }
             else
             {
-                if (_sensorSettings.ExpectedBrightness == ExpectedBrightness.High)
+                if (_sensorSettings.ExpectedBrightness == ExpectedBrightness.Black)
                     detectedDeadPixels = PixelFix.FindDeadPixels(e.ImageBuffer, Properties.Settings.Default.PixelFixHotThreshold, pixelLimit);
                 else
                     detectedDeadPixels = PixelFix.FindBadColorPlanePixels(e.ImageBuffer, pixelLimit);

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using CameraInfo;
+using PixelFix.CameraConfiguration;
+using PixelFix.ProgramStates;
+using PixelFix.Properties;
+using Xunit;
+using static PixelFix.Tests.SimulatedCamera;
+using Storages = PixelFix.PixelStorage.PixelStorage;
+
+namespace PixelFix.Tests
+{
+    /// <summary>
+    /// The rules of the detection step, frame by frame.
+    /// </summary>
+    public class PixelFixStateTests : WorkingDirectory
+    {
+        private static RecordingContext Run(string camera, Func<RecordingContext, bool> until)
+        {
+            File.WriteAllText("PixelFix.CameraConfiguration.xml",
+                "<C><Sensor Name='MonoVGA' Type='Mono'><PixelFixStep Exposure='0.05' Gain='100' Accumulate='3'/></Sensor></C>");
+            var driver = Driver(camera);
+            var state = new PixelFixState(SensorSettings.Get(CameraInformation.Get(driver)), Storages.Get(driver));
+            var ctx = new RecordingContext(camera);
+
+            state.Enter(ctx);
+            RunningProgram.Wait(() => until(ctx) ? ctx : null, "the frames");
+            state.Exit(ctx);
+            ctx.ImagingControl.Dispose();
+            return ctx;
+        }
+
+        private static string Found(int n)
+        {
+            return string.Format(Resources.StatusFoundNPixels, n);
+        }
+
+        private const string Sensor = "DeviceClass='GenericDevice' DeviceType='Mono' SensorType='MonoVGA' Width='32' Height='24' ";
+
+        [Fact]
+        public void FixWaitsForTheCapAndForTheFirstFrames()
+        {
+            Describe(Camera("Open cap", Sensor + "CapClosed='false'", Hot(4, 4)));
+            var open = Run("Open cap", ctx => ctx.Log.Count(e => e == Resources.StatusCloseCap) > 3);
+            Assert.DoesNotContain("Fix on", open.Log);
+
+            Describe(Camera("Open cap", Sensor, Hot(4, 4)));
+            var closed = Run("Open cap", ctx => ctx.Log.Contains("Fix on")).Log;
+            var fixAfterFirstFound = closed.Skip(closed.IndexOf(Found(1))).Where(e => e.StartsWith("Fix")).ToList();
+            Assert.Equal(new[] { "Fix off", "Fix off", "Fix on" }, fixAfterFirstFound.Take(3));
+        }
+
+        [Fact]
+        public void PixelsFoundInTheLastAccumulateFramesCount()
+        {
+            Describe(Camera("Accumulate", Sensor, Hot(4, 4)));
+            bool moved = false;
+            var ctx = Run("Accumulate", c =>
+            {
+                if (!moved && c.Log.Count(e => e == Found(1)) >= 3)
+                {
+                    Describe(Camera("Accumulate", Sensor, Hot(9, 9)));
+                    moved = true;
+                }
+                return c.Log.Contains(Found(2)) && c.Log.Last() == "Fix on" && c.Log.Where(e => e.StartsWith("Found")).Last() == Found(1);
+            });
+
+            var found = ctx.Log.Where(e => e.StartsWith("Found")).SkipWhile(e => e == Found(1)).ToList();
+            Assert.Equal(new[] { Found(2), Found(2), Found(1) }, found.Take(3));
+        }
+    }
+}
