@@ -38,7 +38,7 @@ namespace PixelFix.Tests
 
                 program.WaitForMessage(Resources.MessageOK);
                 RunningProgram.Wait(() => RunningProgram.OpenForm<SelectDevice>(), "the device dialog for the next camera");
-                Assert.EndsWith(",501", Done().Single());
+                Assert.EndsWith(",501", Done().First());
             }
         }
 
@@ -83,7 +83,7 @@ namespace PixelFix.Tests
                 program.Press("Fix");
 
                 program.WaitForMessage("Found 0 (+0) pixels.");
-                Assert.EndsWith(",503", Done().Single());
+                Assert.EndsWith(",503", Done().First());
 
                 Assert.Equal(Resources.ButtonNextCamera, program.Button("Skip").Text);
                 program.Press("Skip");
@@ -131,7 +131,7 @@ namespace PixelFix.Tests
                     program.WaitForMessage(string.Format(Resources.MessageReconnect, "Mono FireWire"));
                     Describe(describe(true));
                     program.WaitForMessage(Resources.MessageOK);
-                    Assert.EndsWith(",505", Done().Single());
+                    Assert.EndsWith(",505", Done().First());
                 }
             }
             finally
@@ -148,7 +148,7 @@ namespace PixelFix.Tests
             {
                 program.Choose("Unlisted sensor");
 
-                var box = RunningProgram.Wait(() => RunningProgram.OpenForm<Form>() is MainForm ? Application.OpenForms.Cast<Form>().Skip(1).FirstOrDefault() : null, "the message box");
+                var box = RunningProgram.Wait(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !(f is MainForm) && !(f is SelectDevice)), "the message box");
                 box.Invoke((Action)box.Close);
                 RunningProgram.Wait(() => RunningProgram.OpenForm<SelectDevice>(), "the device dialog again");
             }

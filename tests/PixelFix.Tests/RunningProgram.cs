@@ -16,6 +16,7 @@ namespace PixelFix.Tests
 
         public RunningProgram()
         {
+            Wait(() => OpenForm<Form>() == null ? this : null, "the forms of the test before to close");
             _thread = new Thread(Program.Main) { IsBackground = true };
             _thread.SetApartmentState(ApartmentState.STA);
             _thread.Start();
@@ -33,14 +34,17 @@ namespace PixelFix.Tests
                     return value;
                 Thread.Sleep(20);
             }
-            throw new TimeoutException("Waited for " + what);
+            throw new TimeoutException(string.Format("Waited for {0}; open: {1}", what, string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " '" + f.Text + "'"))));
         }
 
+        /// <summary>
+        /// A shown form of the type; a dialog that was closed may stay listed until disposed.
+        /// </summary>
         public static T OpenForm<T>() where T : Form
         {
             try
             {
-                return Application.OpenForms.OfType<T>().FirstOrDefault();
+                return Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
             }
             catch (InvalidOperationException)
             {
@@ -100,7 +104,8 @@ namespace PixelFix.Tests
         {
             var dialog = Wait(() => OpenForm<SelectDevice>(), "the device dialog");
             dialog.Invoke((Action)(() => ((Button)dialog.CancelButton).PerformClick()));
-            _thread.Join(20000);
+            if (!_thread.Join(20000))
+                throw new TimeoutException("The program did not end");
         }
     }
 }
