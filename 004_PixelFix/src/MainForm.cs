@@ -119,11 +119,7 @@ namespace PixelFix
 
         public void ConfigureFixButton(bool enabled, string text)
         {
-            OnUI(() =>
-            {
-                _fixButton.Enabled = enabled;
-                _fixButton.Text = text;
-            });
+            ConfigureButton(_fixButton, enabled, text);
         }
 
         public void DisableSkipButton()
@@ -133,10 +129,15 @@ namespace PixelFix
 
         public void ConfigureSkipButton(bool enabled, string text)
         {
+            ConfigureButton(_skipButton, enabled, text);
+        }
+
+        private void ConfigureButton(Button button, bool enabled, string text)
+        {
             OnUI(() =>
             {
-                _skipButton.Enabled = enabled;
-                _skipButton.Text = text;
+                button.Enabled = enabled;
+                button.Text = text;
             });
         }
 

@@ -41,59 +41,49 @@ namespace TIS.Imaging
         public bool Switch { get; set; }
     }
 
-    public class VCDRangeProperty
+    /// <summary>
+    /// A value within a range; a value outside it is refused, as the camera does.
+    /// </summary>
+    public class VCDValueProperty<T> where T : IComparable<T>
     {
-        private int _value;
+        private T _value;
 
-        public VCDRangeProperty(int min, int max, int defaultValue)
+        internal VCDValueProperty(T min, T max, T defaultValue)
         {
             RangeMin = min;
             RangeMax = max;
             Default = _value = defaultValue;
         }
 
-        public int RangeMin { get; private set; }
-        public int RangeMax { get; private set; }
-        public int Default { get; private set; }
+        public T RangeMin { get; private set; }
+        public T RangeMax { get; private set; }
+        public T Default { get; private set; }
 
-        /// <summary>
-        /// A value outside the range is refused, as the camera does.
-        /// </summary>
-        public int Value
+        public T Value
         {
             get { return _value; }
             set
             {
-                if (value < RangeMin || value > RangeMax)
+                if (value.CompareTo(RangeMin) < 0 || value.CompareTo(RangeMax) > 0)
                     throw new ArgumentOutOfRangeException("value");
                 _value = value;
             }
         }
     }
 
-    public class VCDAbsoluteValueProperty
+    public class VCDRangeProperty : VCDValueProperty<int>
     {
-        private double _value;
-
-        public VCDAbsoluteValueProperty(double min, double max, double defaultValue)
+        internal VCDRangeProperty(int min, int max, int defaultValue)
+            : base(min, max, defaultValue)
         {
-            RangeMin = min;
-            RangeMax = max;
-            _value = defaultValue;
         }
+    }
 
-        public double RangeMin { get; private set; }
-        public double RangeMax { get; private set; }
-
-        public double Value
+    public class VCDAbsoluteValueProperty : VCDValueProperty<double>
+    {
+        internal VCDAbsoluteValueProperty(double min, double max, double defaultValue)
+            : base(min, max, defaultValue)
         {
-            get { return _value; }
-            set
-            {
-                if (value < RangeMin || value > RangeMax)
-                    throw new ArgumentOutOfRangeException("value");
-                _value = value;
-            }
         }
     }
 
