@@ -11,11 +11,9 @@ namespace PixelFix.Tests
 {
     public class PixelStorageTests
     {
-        private const string Small = "DeviceType='Mono' SensorType='MonoVGA' Width='64' Height='48' ";
-
         private static IPixelStorage Storage(string name, string attributes, string pixels = "")
         {
-            Describe(Camera(name, Small + attributes, pixels));
+            Describe(Camera(name, MonoSensor + attributes, pixels));
             return Storages.Get(Driver(name));
         }
 
@@ -132,7 +130,7 @@ namespace PixelFix.Tests
         [Fact]
         public void GenCPReadsAndWritesRegistersAndRaisesErrorStatus()
         {
-            Describe(Camera("33U GenCP", Small + "DeviceClass='_33UDevice' Capacity='4'"));
+            Describe(Camera("33U GenCP", MonoSensor + "DeviceClass='_33UDevice' Capacity='4'"));
             var camera = Lib33U.Camera.Open(UsbDevice.Attach(Driver("33U GenCP")));
 
             Assert.Equal(4u, camera.GenCP.ReadU32(MemoryMap.CAMERA_PIXELFIX + 4));

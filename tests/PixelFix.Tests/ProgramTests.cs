@@ -13,7 +13,6 @@ namespace PixelFix.Tests
     /// </summary>
     public class ProgramTests : WorkingDirectory
     {
-        private const string MonoSensor = "DeviceType='Mono' SensorType='MonoVGA' Width='64' Height='48' ";
         private const string ColourSensor = "DeviceType='Color12Bit' SensorType='ColorVGA' Width='64' Height='48' ";
 
         public ProgramTests()

@@ -11,6 +11,8 @@ namespace PixelFix.Tests
     /// </summary>
     public static class SimulatedCamera
     {
+        public const string MonoSensor = "DeviceType='Mono' SensorType='MonoVGA' Width='64' Height='48' ";
+
         public static string Camera(string name, string attributes, string pixels = "")
         {
             return string.Format("<Camera Name='{0}' {1}>{2}</Camera>", name, attributes, pixels);
