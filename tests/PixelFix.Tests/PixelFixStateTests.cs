@@ -47,8 +47,7 @@ namespace PixelFix.Tests
 
             Describe(Camera("Open cap", Sensor, Hot(4, 4)));
             var closed = Run("Open cap", ctx => ctx.Log.Contains("Fix on")).Log;
-            var fixAfterFirstFound = closed.Skip(closed.IndexOf(Found(1))).Where(e => e.StartsWith("Fix")).ToList();
-            Assert.Equal(new[] { "Fix off", "Fix off", "Fix on" }, fixAfterFirstFound.Take(3));
+            Assert.Equal(3, closed.TakeWhile(e => e != "Fix on").Count(e => e == Found(1)));
         }
 
         [Fact]

@@ -25,6 +25,14 @@ namespace PixelFix.Tests
             return File.Exists("PixelFix.Database.csv") ? File.ReadAllLines("PixelFix.Database.csv") : new string[0];
         }
 
+        /// <summary>
+        /// The frame thread records the camera after it posts the message to the window.
+        /// </summary>
+        private static string FirstDone()
+        {
+            return RunningProgram.Wait(() => Done().FirstOrDefault(), "the camera recorded as done");
+        }
+
         [Fact]
         public void ClosedCapStepFindsHotPixelsAndFixWritesThemThenTheTestPasses()
         {
@@ -37,7 +45,7 @@ namespace PixelFix.Tests
 
                 program.WaitForMessage(Resources.MessageOK);
                 RunningProgram.Wait(() => RunningProgram.OpenForm<SelectDevice>(), "the device dialog for the next camera");
-                Assert.EndsWith(",501", Done().First());
+                Assert.EndsWith(",501", FirstDone());
             }
         }
 
@@ -82,10 +90,9 @@ namespace PixelFix.Tests
                 program.Press("Fix");
 
                 program.WaitForMessage("Found 0 (+0) pixels.");
-                Assert.EndsWith(",503", Done().First());
+                Assert.EndsWith(",503", FirstDone());
 
-                Assert.Equal(Resources.ButtonNextCamera, program.Button("Skip").Text);
-                program.Press("Skip");
+                Assert.Equal(Resources.ButtonNextCamera, program.Press("Skip"));
                 RunningProgram.Wait(() => RunningProgram.OpenForm<SelectDevice>(), "the device dialog for the next camera");
             }
         }
@@ -103,8 +110,7 @@ namespace PixelFix.Tests
                 program.Press("Fix");
 
                 program.WaitForMessage(Resources.MessageFail);
-                Assert.Equal(Resources.ButtonRetry, program.Button("Fix").Text);
-                program.Press("Fix");
+                Assert.Equal(Resources.ButtonRetry, program.Press("Fix"));
                 RunningProgram.Wait(() => RunningProgram.OpenForm<SelectDevice>(), "the device dialog");
                 Assert.Empty(Done());
             }
@@ -130,7 +136,7 @@ namespace PixelFix.Tests
                     program.WaitForMessage(string.Format(Resources.MessageReconnect, "Mono FireWire"));
                     Describe(describe(true));
                     program.WaitForMessage(Resources.MessageOK);
-                    Assert.EndsWith(",505", Done().First());
+                    Assert.EndsWith(",505", FirstDone());
                 }
             }
             finally

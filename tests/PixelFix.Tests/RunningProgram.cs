@@ -73,13 +73,14 @@ namespace PixelFix.Tests
         }
 
         /// <summary>
-        /// Waits until the button is enabled, then clicks it.
+        /// Waits until the button is enabled, then clicks it; gives the text it showed.
         /// </summary>
-        public void Press(string name)
+        public string Press(string name)
         {
             var button = Button(name);
-            Wait(() => OnUI(() => button.Enabled) ? button : null, name + " enabled");
+            var text = Wait(() => OnUI(() => button.Enabled ? button.Text : null), name + " enabled");
             Window.Invoke((Action)button.PerformClick);
+            return text;
         }
 
         /// <summary>
