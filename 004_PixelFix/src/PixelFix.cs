@@ -17,6 +17,11 @@ namespace PixelFix
         private const int ColorPlaneMargin = 50;
 
         /// <summary>
+        /// A pixel's neighbours of the same colour plane: two pixels left, right, up and down.
+        /// </summary>
+        private static readonly Size[] ColorPlaneNeighbours = { new Size(-2, 0), new Size(2, 0), new Size(0, -2), new Size(0, 2) };
+
+        /// <summary>
         /// True when the frame's mean brightness lies within low..high.
         /// </summary>
         public static bool CheckImageBrightness(ImageBuffer buffer, int low, int high)
@@ -56,14 +61,20 @@ namespace PixelFix
             {
                 for (int x = 0; x < buffer.Width; ++x)
                 {
-                    var neighbours = new[] { new Point(x - 2, y), new Point(x + 2, y), new Point(x, y - 2), new Point(x, y + 2) }
-                        .Where(p => p.X >= 0 && p.Y >= 0 && p.X < buffer.Width && p.Y < buffer.Height)
-                        .Select(p => (int)buffer[p.X, p.Y])
-                        .ToList();
-                    if (neighbours.Count == 0)
+                    int sum = 0, count = 0;
+                    foreach (var offset in ColorPlaneNeighbours)
+                    {
+                        var p = new Point(x, y) + offset;
+                        if (p.X >= 0 && p.Y >= 0 && p.X < buffer.Width && p.Y < buffer.Height)
+                        {
+                            sum += buffer[p.X, p.Y];
+                            ++count;
+                        }
+                    }
+                    if (count == 0)
                         continue;
 
-                    int deviation = (int)Math.Abs(buffer[x, y] - neighbours.Average());
+                    int deviation = (int)Math.Abs(buffer[x, y] - sum / (double)count);
                     if (deviation > ColorPlaneMargin)
                         found.Add(Tuple.Create(deviation, new Point(x, y)));
                 }
