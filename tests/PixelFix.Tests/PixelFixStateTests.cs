@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using CameraInfo;
 using PixelFix.CameraConfiguration;
 using PixelFix.ProgramStates;
 using PixelFix.Properties;
+using TIS.Imaging;
 using Xunit;
 using static PixelFix.Tests.SimulatedCamera;
 using Storages = PixelFix.PixelStorage.PixelStorage;
@@ -16,10 +19,10 @@ namespace PixelFix.Tests
     /// </summary>
     public class PixelFixStateTests : WorkingDirectory
     {
-        private static RecordingContext Run(string camera, Func<RecordingContext, bool> until)
+        private static RecordingContext Run(string camera, Func<RecordingContext, bool> until, int gain = 100)
         {
             File.WriteAllText("PixelFix.CameraConfiguration.xml",
-                "<C><Sensor Name='MonoVGA' Type='Mono'><PixelFixStep Exposure='0.05' Gain='100' Accumulate='3'/></Sensor></C>");
+                "<C><Sensor Name='MonoVGA' Type='Mono'><PixelFixStep Exposure='0.05' Gain='" + gain + "' Accumulate='3'/></Sensor></C>");
             var driver = Driver(camera);
             var state = new PixelFixState(SensorSettings.Get(CameraInformation.Get(driver)), Storages.Get(driver));
             var ctx = new RecordingContext(camera);
@@ -67,6 +70,21 @@ namespace PixelFix.Tests
 
             var found = ctx.Log.Where(e => e.StartsWith("Found")).SkipWhile(e => e == Found(1)).ToList();
             Assert.Equal(new[] { Found(2), Found(2), Found(1) }, found.Take(3));
+        }
+
+        [Fact]
+        public void GainZeroKeepsAutomaticGainAfterLiveStart()
+        {
+            Describe(Camera("Auto gain", Sensor, Hot(4, 4)));
+            var fix = Run("Auto gain", c => true, 0);
+            var check = new RecordingContext("Auto gain");
+            var test = new PixelFixTestState(new List<Point>());
+            test.Enter(check);
+            test.Exit(check);
+            check.ImagingControl.Dispose();
+
+            Assert.All(new[] { fix, check }, ctx => Assert.True(((VCDSwitchProperty)ctx.ImagingControl.VCDPropertyItems.FindInterface(
+                VCDIDs.VCDID_Gain, VCDIDs.VCDElement_Auto, VCDIDs.VCDInterface_Switch)).Switch));
         }
     }
 }

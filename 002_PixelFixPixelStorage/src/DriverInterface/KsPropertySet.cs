@@ -26,15 +26,21 @@ namespace PixelFix.PixelStorage.DriverInterface
 
 		/// <summary>
 		/// The struct is boxed so the driver can fill it. The filled box is then unboxed back into
-		/// the caller's variable.
+		/// the caller's variable, also when the driver fills it and fails (ERROR_MORE_DATA).
 		/// </summary>
 		public static int Get<TStruct>(this IKSPropertySet ps, Guid guid, int id, ref TStruct buffer)
 		{
 			var size = Marshal.SizeOf(buffer);
 			var buf = (object)buffer;
 			int returnedBytes;
-			ps.Get(ref guid, id, buf, size, buf, size, out returnedBytes);
-			buffer = (TStruct)buf;
+			try
+			{
+				ps.Get(ref guid, id, buf, size, buf, size, out returnedBytes);
+			}
+			finally
+			{
+				buffer = (TStruct)buf;
+			}
 			return returnedBytes;
 		}
 

@@ -75,15 +75,13 @@ namespace Lib33U.DeviceInterface
             // null check.
             progress = progress ?? ReportProgress.Ignore;
 
-            // Writes are only accepted while unlocked. If an exception escapes the loop, Lock is
-            // never reached and the device stays unlocked.
+            // Writes are only accepted while unlocked. A chunk that fails every try locks the
+            // device again before its error is rethrown.
             Unlock();
 
             var report = ReportProgress.MapItemProgress(progress, 0, 100, data.Length);
             report.ReportStep("Upload {0} Bytes", data.Length);
-            // Chunks are sized by MaxReadMem, not MaxWriteMem. Any chunk longer than MaxWriteMem
-            // throws in BlockWrite, and the retry loop repeats that same failure.
-            foreach (var chunk in Util.Chunk.Divide(data, GenCP.MaxReadMem, addr))
+            foreach (var chunk in Util.Chunk.Divide(data, GenCP.MaxWriteMem, addr))
             {
                 var tries = 5;
                 while (true)
@@ -121,7 +119,10 @@ namespace Lib33U.DeviceInterface
                         // Post-decrement from 5 allows six attempts. Any exception counts,
                         // including the CRC error thrown above.
                         if (tries-- <= 0)
+                        {
+                            Lock();
                             throw;
+                        }
                     }
                 }
             }

@@ -101,21 +101,25 @@ namespace Lib33U.DeviceInterface
 
             var report = ReportProgress.MapItemProgress(progress, 0, 100, data.Length);
             report.ReportStep("Upload {0} Bytes", data.Length);
-            // Unlike the EEPROM path, chunks here use MaxWriteMem, and a CRC mismatch fails at
-            // once with no retry.
-            foreach (var chunk in Util.Chunk.Divide(data, GenCP.MaxWriteMem, addr))
+            // Unlike the EEPROM path, a CRC mismatch fails at once with no retry; the flash is
+            // locked again either way.
+            try
             {
-                BlockWrite(chunk.Address, chunk.Data);
-                uint crcPios = BlockCRC32(chunk.Address, (uint)chunk.Data.Length);
-                uint crcLocal = Crc32.Compute(chunk.Data);
-                // An exception here leaves the flash unlocked, because Lock is skipped.
-                if (crcPios != crcLocal)
-                    throw new Exception("CRC error");
+                foreach (var chunk in Util.Chunk.Divide(data, GenCP.MaxWriteMem, addr))
+                {
+                    BlockWrite(chunk.Address, chunk.Data);
+                    uint crcPios = BlockCRC32(chunk.Address, (uint)chunk.Data.Length);
+                    uint crcLocal = Crc32.Compute(chunk.Data);
+                    if (crcPios != crcLocal)
+                        throw new Exception("CRC error");
 
-                report.ReportItems((int)chunk.Size, "KiB/s", 1024);
+                    report.ReportItems((int)chunk.Size, "KiB/s", 1024);
+                }
             }
-
-            Lock();
+            finally
+            {
+                Lock();
+            }
         }
 
         /// <summary>

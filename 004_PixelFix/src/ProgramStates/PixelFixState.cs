@@ -157,8 +157,9 @@ namespace PixelFix.ProgramStates
 
             ctx.ImagingControl.LiveStart();
 
-            // Some options appear to have late effect. Need to re-apply gain
-            ICHelpers.SetGainValue(ctx.ImagingControl, _sensorSettings.Gain);
+            // Some options appear to have late effect. Need to re-apply a fixed gain
+            if (_sensorSettings.Gain != 0)
+                ICHelpers.SetGainValue(ctx.ImagingControl, _sensorSettings.Gain);
 
             ctx.UserMessage = Properties.Resources.StatusCloseCap;
             ctx.UIBackgroundColor = Color.Blue;
@@ -387,6 +388,7 @@ namespace PixelFix.ProgramStates
                 }
                 catch (Exception ex)
                 {
+                    _ctx.UICursor = Cursors.Default;
                     if (!_partialIncrementalSuccess)
                         MessageBox.Show(string.Format(Properties.Resources.MessagePixelFixError, ex.Message), "Production PixelFix", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     else

@@ -58,7 +58,10 @@ namespace PixelFix.ProgramStates
                 ICHelpers.SelectMaxFPS(ctx.ImagingControl);
 
             ICHelpers.SetExposureValue(ctx.ImagingControl, sensorSettings.ExposureTime);
-            ICHelpers.SetGainValue(ctx.ImagingControl, sensorSettings.Gain);
+            if (sensorSettings.Gain == 0)
+                ICHelpers.SetGainAuto(ctx.ImagingControl);
+            else
+                ICHelpers.SetGainValue(ctx.ImagingControl, sensorSettings.Gain);
 
             ICHelpers.DisableEmpiaPatternFix(ctx.ImagingControl);
             ICHelpers.DisableDriverOverlay(ctx.ImagingControl);
@@ -75,9 +78,10 @@ namespace PixelFix.ProgramStates
 
             ctx.ImagingControl.LiveStart();
 
-            // Some options appear to have late effect. Need to re-apply exposure and gain
+            // Some options appear to have late effect. Need to re-apply exposure and a fixed gain
             ICHelpers.SetExposureValue(ctx.ImagingControl, sensorSettings.ExposureTime);
-            ICHelpers.SetGainValue(ctx.ImagingControl, sensorSettings.Gain);
+            if (sensorSettings.Gain != 0)
+                ICHelpers.SetGainValue(ctx.ImagingControl, sensorSettings.Gain);
 
             ctx.UserMessage = Properties.Resources.StatusCloseCap;
             ctx.DisableSkipButton();
@@ -140,7 +144,9 @@ namespace PixelFix.ProgramStates
                         DeviceInfo di = DeviceInfo.FromDeviceCurrent(_ctx.ImagingControl);
                         Database.SavePixelFixDone(di.SerialNumber);
 
-                        // Callback then moves to device selection for the next camera.
+                        // Callback then moves to device selection for the next camera; no later
+                        // frame is judged or recorded again.
+                        _ctx.ImagingControl.ImageAvailable -= PixelFixTestImageAvailable;
                         _ctx.SetupCallback(1);
                     }
 
