@@ -41,7 +41,7 @@ namespace PixelFix.PixelStorage.DriverInterface
 			int bytesReturned = 0;
 
 			object q = BuildGenICamNamedPropRequest(query);
-			object d = (object)data;
+			object d = data;
 
 			_ksps.Get(ref PROPSETID_GENERIC_DRIVER_INTERFACE,
 				(int)PROPERTY_ID.GENICAM_NAMED_PROP_REQUEST,
@@ -61,17 +61,15 @@ namespace PixelFix.PixelStorage.DriverInterface
 		/// </summary>
 		public void GenICamNamedPropRequestUInt32(string query, uint data)
 		{
-			ulong d = data;
-
 			object q = BuildGenICamNamedPropRequest(query);
-			object _d = (object)d;
+			object d = (ulong)data;
 
 			_ksps.Set(ref PROPSETID_GENERIC_DRIVER_INTERFACE,
 					(int)PROPERTY_ID.GENICAM_NAMED_PROP_REQUEST,
 					q,
 					Marshal.SizeOf(q),
-					_d,
-					Marshal.SizeOf(_d));
+					d,
+					Marshal.SizeOf(d));
 		}
 
 	}

@@ -47,16 +47,16 @@ namespace PixelFix.PixelStorage.DriverInterface
 		public static TStruct Get<TStruct>(this IKSPropertySet ps, Guid guid, int id)
 		{
 			TStruct buffer = default(TStruct);
-			int size1 = Marshal.SizeOf(buffer);
+			int size = Marshal.SizeOf(buffer);
 			object buf = buffer;
 			int returnedBytes;
-			ps.Get(ref guid, id, buf, size1, buf, size1, out returnedBytes);
+			ps.Get(ref guid, id, buf, size, buf, size, out returnedBytes);
 
 			// This second Get reads the same property into a char array that is never used. Only
 			// the first call's result is returned.
-			var i = new char[size1 / sizeof(char)];
+			var chars = new char[size / sizeof(char)];
 
-			ps.Get(ref guid, id, i, size1, i, size1, out returnedBytes);
+			ps.Get(ref guid, id, chars, size, chars, size, out returnedBytes);
 			return (TStruct)buf;
 		}
 

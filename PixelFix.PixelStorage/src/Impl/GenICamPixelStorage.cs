@@ -53,19 +53,17 @@ namespace PixelFix.PixelStorage.Impl
 		{
 			if (lst.Count() > 0)
 			{
-				var first = lst.First();
-				var tmp = first;
-				yield return tmp;
+				var previous = lst.First();
+				yield return previous;
 
 				foreach (var t in lst.Skip(1))
 				{
-					if (!(t.Item2 == first.Item2 && t.Item1 == first.Item1 + 1))
+					if (!(t.Item2 == previous.Item2 && t.Item1 == previous.Item1 + 1))
 					{
-						tmp = t;
-						yield return tmp;
+						yield return t;
 					}
 
-					first = t;
+					previous = t;
 				}
 			}
 		}

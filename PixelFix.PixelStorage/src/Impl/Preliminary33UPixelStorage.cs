@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lib33U;
+using Lib33U.DeviceInterface;
 using Lib33U.DriverInterface.DirectShow;
 using Lib33U.Util;
 using System.IO;
@@ -14,9 +15,9 @@ namespace PixelFix.PixelStorage.Impl
 	/// </summary>
 	internal class Preliminary33UPixelStorage : IPixelStorage
 	{
-		private const ulong PixelFixOverlayControlAddress = 0x4C525443AA000000;
-		private const ulong PixelFixBufferSizeAddress = 0x4C525443AA000004;
-		private const ulong PixelFixDataAddress = 0x4C525443AA000008;
+		private const ulong PixelFixOverlayControlAddress = MemoryMap.CAMERA_PIXELFIX;
+		private const ulong PixelFixBufferSizeAddress = MemoryMap.CAMERA_PIXELFIX + 4;
+		private const ulong PixelFixDataAddress = MemoryMap.CAMERA_PIXELFIX + 8;
 
 		private const uint PixelFixOverlayControlOn = 1;
 		private const uint PixelFixOverlayControlReset = 256;
