@@ -42,7 +42,7 @@ namespace Lib33U.DeviceInterface
         /// </summary>
         public uint ReadU32(ulong address)
         {
-            var data = ReadMem(address, (ushort)4);
+            var data = ReadMem(address, 4);
             return BitConverter.ToUInt32(data, 0);
         }
         
