@@ -157,11 +157,11 @@ namespace PixelFix.CameraConfiguration
                 }
 
                 var targetValue = ExpectedBrightness.Black;
-                if (elem.Attribute("TargetBrightness") is XAttribute tarBriAttr)
+                if (elem.Attribute("TargetBrightness") is XAttribute targetBrightnessAttr)
                 {
                     // Enum.Parse is case-sensitive and throws on an unknown name, so a bad
                     // TargetBrightness fails the load rather than falling back to Black.
-                    targetValue = (ExpectedBrightness)Enum.Parse(typeof(ExpectedBrightness), tarBriAttr.Value);
+                    targetValue = (ExpectedBrightness)Enum.Parse(typeof(ExpectedBrightness), targetBrightnessAttr.Value);
                 }
 
                 int accumulate = 1;
