@@ -96,7 +96,7 @@ namespace PixelFix
         /// </summary>
         public static void SetGainValue(TIS.Imaging.ICImagingControl ic, int value)
         {
-            var g = (ic.VCDPropertyItems.FindInterface(TIS.Imaging.VCDIDs.VCDID_Gain,
+            var autoSwitch = (ic.VCDPropertyItems.FindInterface(TIS.Imaging.VCDIDs.VCDID_Gain,
                         TIS.Imaging.VCDIDs.VCDElement_Auto, TIS.Imaging.VCDIDs.VCDInterface_Switch
                 ) as TIS.Imaging.VCDSwitchProperty);
  
@@ -106,7 +106,7 @@ namespace PixelFix
  
             // Failure to turn off auto gain is ignored so that cameras without an auto switch
             // still get the value, but a missing range property throws below.
-            try { g.Switch = false; } catch { }
+            try { autoSwitch.Switch = false; } catch { }
             if (value > range.RangeMax) value = range.RangeMax;
             if (value < range.RangeMin) value = range.RangeMin;
             range.Value = value;
@@ -114,7 +114,7 @@ namespace PixelFix
  
         public static void SetExposureValue(TIS.Imaging.ICImagingControl ic, double value)
         {
-            var g = (ic.VCDPropertyItems.FindInterface(TIS.Imaging.VCDIDs.VCDID_Exposure,
+            var autoSwitch = (ic.VCDPropertyItems.FindInterface(TIS.Imaging.VCDIDs.VCDID_Exposure,
                         TIS.Imaging.VCDIDs.VCDElement_Auto, TIS.Imaging.VCDIDs.VCDInterface_Switch
                 ) as TIS.Imaging.VCDSwitchProperty);
  
@@ -123,7 +123,7 @@ namespace PixelFix
                     ) as TIS.Imaging.VCDAbsoluteValueProperty);
  
             // Unlike gain, a missing auto switch or a failed write here throws to the caller.
-            g.Switch = false;
+            autoSwitch.Switch = false;
             if (value > range.RangeMax) value = range.RangeMax;
             if (value < range.RangeMin) value = range.RangeMin;
             range.Value = value;
@@ -283,7 +283,7 @@ namespace PixelFix
         {
             try
             {
-                var abut = (ic.VCDPropertyItems.FindInterface(itemID,
+                var autoSwitch = (ic.VCDPropertyItems.FindInterface(itemID,
                            TIS.Imaging.VCDGUIDs.VCDElement_Auto
                        ) as TIS.Imaging.VCDSwitchProperty);
  
@@ -293,9 +293,9 @@ namespace PixelFix
  
                 if (val != null)
                 {
-                    if (abut != null)
+                    if (autoSwitch != null)
                     {
-                        abut.Switch = false;
+                        autoSwitch.Switch = false;
                     }
  
                     val.Value = value;
@@ -312,7 +312,7 @@ namespace PixelFix
         {
             try
             {
-                var abut = (ic.VCDPropertyItems.FindInterface(itemID,
+                var autoSwitch = (ic.VCDPropertyItems.FindInterface(itemID,
                             TIS.Imaging.VCDGUIDs.VCDElement_Auto
                         ) as TIS.Imaging.VCDSwitchProperty);
  
@@ -322,9 +322,9 @@ namespace PixelFix
  
                 if (val != null)
                 {
-                    if (abut != null)
+                    if (autoSwitch != null)
                     {
-                        abut.Switch = false;
+                        autoSwitch.Switch = false;
                     }
  
                     val.Value = val.Default;

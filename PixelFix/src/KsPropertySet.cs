@@ -30,10 +30,10 @@ namespace PixelFix
             // and the result is read back from that box.
             var bufferSize = Marshal.SizeOf(buffer);
             object tempBuffer = buffer;
-            int castSize;
-            ps.Get(ref guid, id, tempBuffer, bufferSize, tempBuffer, bufferSize, out castSize);
+            int returnedBytes;
+            ps.Get(ref guid, id, tempBuffer, bufferSize, tempBuffer, bufferSize, out returnedBytes);
             buffer = (TStruct)tempBuffer;
-            return castSize;
+            return returnedBytes;
         }
  
         public static TStruct Get<TStruct>(this IKSPropertySet ps, Guid guid, int id)
@@ -41,13 +41,13 @@ namespace PixelFix
             var s = default(TStruct);
             var bufferSize = Marshal.SizeOf(s);
             object tempBuffer = s;
-            int castSize;
-            ps.Get(ref guid, id, tempBuffer, bufferSize, tempBuffer, bufferSize, out castSize);
+            int returnedBytes;
+            ps.Get(ref guid, id, tempBuffer, bufferSize, tempBuffer, bufferSize, out returnedBytes);
  
             // A char array of the same byte size is used for a second read; the value returned
             // still comes from the first read into the boxed struct.
             var chars = new char[bufferSize / 2]; // Pin buffer
-            ps.Get(ref guid, id, chars, bufferSize, chars, bufferSize, out castSize);
+            ps.Get(ref guid, id, chars, bufferSize, chars, bufferSize, out returnedBytes);
             return (TStruct)tempBuffer;
         }
  
